@@ -99,14 +99,12 @@ namespace Verse
     public struct DamageInfo
     {
         public enum SourceCategory { ThingOrUnknown }
-        public DamageDef Def;
         public float Amount;
 
         public DamageInfo(DamageDef def, float amount, float armorPenetration, float angle, Thing instigator,
             object hitPart, ThingDef weapon, SourceCategory category, Thing intendedTarget, bool instigatorGuilty,
             bool spawnFilth, QualityCategory weaponQuality, bool checkForJobOverride, bool preventCascade)
         {
-            Def = def;
             Amount = amount;
         }
     }
@@ -137,7 +135,7 @@ namespace Verse
 
     public class Building : Thing { }
     public class Mineable : Building { }
-    public class Corpse : Thing { public Pawn InnerPawn; }
+    public class Corpse : Thing { }
 
     public class Pawn : Thing
     {
@@ -151,7 +149,7 @@ namespace Verse
             if (health > 0f || Corpse != null) return;
             Map map = Map;
             DeSpawn();
-            Corpse = new Corpse { def = ThingDefOf.Corpse, InnerPawn = this };
+            Corpse = new Corpse { def = ThingDefOf.Corpse };
             GenSpawn.Spawn(Corpse, Position, map);
         }
     }
