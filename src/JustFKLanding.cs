@@ -22,7 +22,7 @@ namespace JustFKLanding
 
         /// <summary>
         /// Constructing this record changes the map: a pawn is killed here and its corpse
-        /// despawned, so saving a pawn already removes it.
+        /// despawned, as is a corpse already lying there, so saving either already removes it.
         /// </summary>
         public SavedThingData(Thing thing, Map map)
         {
@@ -70,6 +70,12 @@ namespace JustFKLanding
                         this.corpse.DeSpawn(DestroyMode.Vanish);
                     }
                 }
+            }
+            else if (thing is Corpse)
+            {
+                // The corpse itself is kept, with its inner pawn, to be placed again.
+                this.corpse = thing;
+                thing.DeSpawn(DestroyMode.Vanish);
             }
         }
     }
@@ -301,7 +307,7 @@ namespace JustFKLanding
                     var unoccupied = outerRing.Where(c => !substructure.Contains(c)).ToList();
                     var cells = unoccupied.InRandomOrder().ToList(); 
                     var pos = cells[0];
-		    if (data.isPawn)
+		    if (data.isPawn || data.corpse != null)
                     	{
                         // 如果有尸体，直接生成尸体
                         if (data.corpse != null)
@@ -332,14 +338,14 @@ namespace JustFKLanding
                                 }
                             }
                         }
-                        else if (data.def.MadeFromStuff && data.def.costStuffCount > 0 && stuffDef != null)
+                        if (data.def.MadeFromStuff && data.def.costStuffCount > 0 && stuffDef != null)
                         {
-                            // 如果没有 costList，但可以由材料构成，生成主材料
+                            // 可以由材料构成时，也生成主材料
                             Thing materialThing = ThingMaker.MakeThing(stuffDef);
                             materialThing.stackCount = data.def.costStuffCount;
                             GenPlace.TryPlaceThing(materialThing, pos, map, ThingPlaceMode.Near);
                         }
-                        else
+                        else if (costList.NullOrEmpty())
                         {
                             // 没有可执行的拆解规则，不做任何事
                             Log.Message("[GravshipLanding] No costList or stuffCount for " + data.def.defName + ", nothing dropped.");

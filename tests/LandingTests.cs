@@ -113,8 +113,10 @@ namespace JustFKLanding.Tests
         {
             Options(true, pushRock, true);
             var map = ReadMap(Center);
+            var lying = GenSpawn.Spawn(ThingMaker.MakeThing(ThingDefOf.Corpse), new IntVec3(3, 0, 3), map);
             var before = AllThings(map).ToList();
             var log = Capture(() => Land(map, 2, 2, 3, 3));
+            Assert.True(lying.Spawned);  // placed again itself, so no corpse made anew is among the drops
             Assert.All(before.OfType<Mineable>(), rock => Assert.True(rock.Destroyed));
             Assert.DoesNotContain(AllThings(map), t => t.def == ThingDefOf.SteamGeyser);
             var dropped = AllThings(map).Except(before).Where(t => t.def != ThingDefOf.GravEngine);
