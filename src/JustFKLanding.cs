@@ -355,9 +355,9 @@ namespace JustFKLanding
                     {
                         if (Mod.settings.IsPushRock == true)
                         {
-                             Thing newThing2 = ThingMaker.MakeThing(data.def, data.originalThing?.Stuff);
-                             newThing2.stackCount = data.stackCount;
-                             GenPlace.TryPlaceThing(newThing2, pos, map, ThingPlaceMode.Near);
+                             Thing newRock = ThingMaker.MakeThing(data.def, data.originalThing?.Stuff);
+                             newRock.stackCount = data.stackCount;
+                             GenPlace.TryPlaceThing(newRock, pos, map, ThingPlaceMode.Near);
                         }
                     }
                     else
